@@ -61,9 +61,12 @@ public partial class MainWindow : Window
     {
         cancellationTokenSource = new CancellationTokenSource();
         cancellationToken = cancellationTokenSource.Token;
+        // Taken on the UI thread: an import or remove during the run must not change the list
+        // that the background task walks through.
+        var pending = Proxies.Where(x => string.IsNullOrEmpty(x.Status)).ToList();
         Task.Run(() => {
 
-            foreach (ProxyEntity proxy in Proxies.Where(x => string.IsNullOrEmpty(x.Status)))
+            foreach (ProxyEntity proxy in pending)
             {
                 if (cancellationToken.IsCancellationRequested)
                 {
