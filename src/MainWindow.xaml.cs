@@ -61,6 +61,9 @@ public partial class MainWindow : Window
     {
         cancellationTokenSource = new CancellationTokenSource();
         cancellationToken = cancellationTokenSource.Token;
+        // The run keeps its own source: after a stop and a new start, it neither reads nor cancels
+        // the new run's token, and leaves the button and _isRunning to the new run.
+        CancellationTokenSource tokenSource = cancellationTokenSource;
         // Taken on the UI thread: an import or remove during the run must not change the list
         // that the background task walks through.
         var pending = Proxies.Where(x => string.IsNullOrEmpty(x.Status)).ToList();
@@ -68,11 +71,12 @@ public partial class MainWindow : Window
 
             foreach (ProxyEntity proxy in pending)
             {
-                if (cancellationToken.IsCancellationRequested)
+                if (tokenSource.IsCancellationRequested)
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        TestProxies.Content = "TEST PROXIES";
+                        if (tokenSource == cancellationTokenSource)
+                            TestProxies.Content = "TEST PROXIES";
                     });
 
                     return;
@@ -132,11 +136,11 @@ public partial class MainWindow : Window
 
             // The batch ends by cancelling its own source, so the IsCancellationRequested check
             // below is always true. The loop re-entry never runs and every run stops here.
-            cancellationTokenSource.Cancel();
+            tokenSource.Cancel();
 
-            if (!cancellationToken.IsCancellationRequested)
+            if (!tokenSource.IsCancellationRequested)
                 StartTask();
-            else
+            else if (tokenSource == cancellationTokenSource)
             {
                 _isRunning = false;
                 Application.Current.Dispatcher.Invoke(() =>
