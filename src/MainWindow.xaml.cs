@@ -194,13 +194,13 @@ public partial class MainWindow : Window
         using (StreamWriter sw = new StreamWriter(dialog.FileName, true))
         {
 
-            foreach (ProxyEntity c in Proxies.Where(x => x.Status == "OK"))
+            foreach (ProxyEntity proxy in Proxies.Where(x => x.Status == "OK"))
             {
-                if (string.IsNullOrEmpty(c.Username))
-                    sw.WriteLine(c.IP + ":" + c.Port);
+                if (string.IsNullOrEmpty(proxy.Username))
+                    sw.WriteLine(proxy.IP + ":" + proxy.Port);
 
                 else
-                    sw.WriteLine($"{c.IP}:{c.Port}:{c.Username}:{c.Password}");
+                    sw.WriteLine($"{proxy.IP}:{proxy.Port}:{proxy.Username}:{proxy.Password}");
             }
         }
     }
